@@ -31,9 +31,8 @@ public sealed class BridgeServer
         _config = Guard.NotNull(config, nameof(config));
         _logger = Guard.NotNull(logger, nameof(logger));
         _runDetectAsync = Guard.NotNull(runDetectAsync, nameof(runDetectAsync));
-        // If the setting fails to parse, _port is 0 and the clamp raises it to 1024, not to 3847;
-        // only a missing key gives the default.
-        _ = int.TryParse(config["SupportAssist:Bridge:Port"] ?? "3847", out _port);
+        // A missing or non-numeric setting gives the default port 3847.
+        if (!int.TryParse(config["SupportAssist:Bridge:Port"], out _port)) _port = 3847;
         // Keeps the port out of the privileged range and within the valid TCP range.
         _port = Math.Clamp(_port, 1024, 65535);
     }

@@ -53,10 +53,9 @@ namespace ElneZo.SupportAssist.Core.Net
             _baseUri = new Uri(baseString, UriKind.Absolute);
 
             // Timeout is configurable (defensive clamp).
-            int timeoutSeconds = 15;
-            // TryParse sets timeoutSeconds to 0 when the key is missing or not a number, so the
-            // default of 15 is lost and the clamp alone decides the value.
-            _ = int.TryParse(_config["SupportAssist:HttpTimeoutSeconds"], out timeoutSeconds);
+            // A missing or non-numeric value keeps the default of 15 seconds.
+            if (!int.TryParse(_config["SupportAssist:HttpTimeoutSeconds"], out var timeoutSeconds))
+                timeoutSeconds = 15;
             // Keeps the timeout within 5 to 60 seconds; what Guard.InRange does with an
             // out-of-range value is decided there.
             timeoutSeconds = Guard.InRange(timeoutSeconds, 5, 60, "SupportAssist:HttpTimeoutSeconds");

@@ -56,10 +56,8 @@ public sealed class Logger : IDisposable
 
         dir = Environment.ExpandEnvironmentVariables(dir);
 
-        var max = 10;
-        // TryParse sets max to 0 on failure, so an invalid or missing value ends up as 1 file, not
-        // 10.
-        _ = int.TryParse(maxFiles, out max);
+        // An invalid or missing value keeps the default of 10 files.
+        if (!int.TryParse(maxFiles, out var max)) max = 10;
         max = max < 1 ? 1 : max;
 
         lock (_fileLock)
