@@ -1,5 +1,8 @@
 using Microsoft.Extensions.Configuration;
 
+// The installation id file, the rollback folder and the msiexec record are shared machine state.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ElneZo.SupportAssist.Tests;
 
 /// <summary>

@@ -8,7 +8,7 @@ namespace ElneZo.SupportAssist.Tests;
 
 /// <summary>
 /// UpdateService as App builds it, against manifests and installers served by the panel stand-in.
-/// The rollback folder is shared machine state, so these tests run in one class, one at a time.
+/// The rollback folder is shared machine state: each test starts and ends with it removed.
 /// </summary>
 public sealed class UpdateServiceTests : IDisposable
 {
