@@ -12,7 +12,7 @@ dotnet stubs/PanelServer/bin/Debug/net10.0/PanelServer.dll \
   --CertPath "$run/panel-cert.pem" --UrlFile "$run/panel-url" \
   --DownloadsDir "$run/downloads" --EventsFile "$run/update-events.log" > "$run/panel.log" 2>&1 &
 panel_pid=$!
-trap 'kill "$panel_pid" 2>/dev/null || true' EXIT
+trap 'kill "$panel_pid" 2>/dev/null; wait "$panel_pid" 2>/dev/null || true' EXIT
 for _ in $(seq 1 120); do
   [ -s "$run/panel-url" ] && break
   kill -0 "$panel_pid" 2>/dev/null || { cat "$run/panel.log"; exit 1; }
