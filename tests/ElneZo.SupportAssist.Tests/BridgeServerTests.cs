@@ -26,8 +26,12 @@ public class BridgeServerTests
     /// <summary>Runs a bridge as App starts it, with the real detection service unless another detect is given.</summary>
     private static async Task Run(IConfiguration config, Func<string, Task> body, Func<CancellationToken, Task<DetectResult>>? detect = null)
     {
-        var svc = DeviceDetectionServiceTests.Create(config);
-        var bridge = new BridgeServer(config, new Logger(), detect ?? (ct => svc.RunDetectAsync(ct)));
+        if (detect == null)
+        {
+            var svc = DeviceDetectionServiceTests.Create(config);
+            detect = ct => svc.RunDetectAsync(ct);
+        }
+        var bridge = new BridgeServer(config, new Logger(), detect);
         bridge.Start();
         try { await body($"http://127.0.0.1:{config["SupportAssist:Bridge:Port"] ?? "3847"}"); }
         finally { bridge.Stop(); }
@@ -83,7 +87,7 @@ public class BridgeServerTests
             Assert.Equal("EZ-NB14-G3", r.Json.GetProperty("model_code").GetString());
             Assert.Equal("EZ7K2M1", r.Json.GetProperty("service_tag").GetString());
             Assert.Equal("Intel Core i5-1335U", r.Json.GetProperty("specs").GetProperty("cpu").GetString());
-        }, _ => DeviceDetectionServiceTests.DetectKnownOrUnknownAsync(svc, TestSupport.KnownUuid));
+        }, _ => DeviceDetectionServiceTests.HandshakeAndIdentifyAsync(svc, TestSupport.KnownUuid));
 
         await Run(BridgeConfig(("SupportAssist:HandshakeReturnUrl", "http://www.elnezo.example/support")), async url =>
         {

@@ -18,7 +18,7 @@ public class DeviceDetectionServiceTests
             new ApiClient(config, logger), new ChannelSelector(config));
     }
 
-    internal static async Task<DetectResult> DetectKnownOrUnknownAsync(DeviceDetectionService svc, string uuid)
+    internal static async Task<DetectResult> HandshakeAndIdentifyAsync(DeviceDetectionService svc, string uuid)
     {
         var id = await new InstallationStore(new Logger()).GetOrCreateInstallationIdAsync();
         var handshake = await svc.HandshakeAsync(id, TestSupport.ReturnUrl);
@@ -29,7 +29,7 @@ public class DeviceDetectionServiceTests
     [Fact]
     public async Task Handshake_then_identify_known_uuid_is_supported()
     {
-        var r = await DetectKnownOrUnknownAsync(Create(TestSupport.PanelConfig()), "  " + TestSupport.KnownUuid + " ");
+        var r = await HandshakeAndIdentifyAsync(Create(TestSupport.PanelConfig()), "  " + TestSupport.KnownUuid + " ");
         Assert.True(r.IsSupported, r.Message);
         Assert.Equal("EZ-NB14-G3", r.ModelCode);
         Assert.Equal("ElneZo NoteBook 14 G3", r.ProductName);
@@ -40,7 +40,7 @@ public class DeviceDetectionServiceTests
     [Fact]
     public async Task Unknown_uuid_is_unsupported()
     {
-        var r = await DetectKnownOrUnknownAsync(Create(TestSupport.PanelConfig()), Guid.NewGuid().ToString());
+        var r = await HandshakeAndIdentifyAsync(Create(TestSupport.PanelConfig()), Guid.NewGuid().ToString());
         Assert.True(r.IsUnsupported);
         Assert.Equal("This application is only for ElneZo devices.", r.Message);
     }
