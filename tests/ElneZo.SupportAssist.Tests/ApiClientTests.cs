@@ -17,6 +17,16 @@ public class ApiClientTests
             new ApiClient(TestSupport.Config(("SupportAssist:ApiBaseUrl", baseUrl)), new Logger()));
     }
 
+    [Theory]
+    [InlineData(null, 15)]
+    [InlineData("1", 5)]
+    public void Timeout_setting_keeps_default_and_is_clamped(string? setting, int seconds)
+    {
+        var api = new ApiClient(TestSupport.Config(("SupportAssist:ApiBaseUrl", "https://api.example/"), ("SupportAssist:HttpTimeoutSeconds", setting)), new Logger());
+        var http = (HttpClient)typeof(ApiClient).GetField("_http", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(api)!;
+        Assert.Equal(TimeSpan.FromSeconds(seconds), http.Timeout);
+    }
+
     [Fact]
     public async Task Legacy_identify_with_device_payload_needs_an_issued_token()
     {

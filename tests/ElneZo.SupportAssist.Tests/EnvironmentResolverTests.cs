@@ -16,6 +16,14 @@ public class EnvironmentResolverTests
         Assert.Equal(expected, Resolver().ResolveManifestUri(channel).ToString());
     }
 
+    [Theory]
+    [InlineData("stable", "https://prod.example/site/downloads/supportassist/stable/version.json")]
+    [InlineData("beta", "https://prod.example/site/downloads/supportassist/beta/version.json")]
+    public void Configured_channel_selects_its_manifest(string channel, string expected)
+    {
+        Assert.Equal(expected, Resolver(("Update:Channel", channel)).ResolveManifestUri().ToString());
+    }
+
     [Fact]
     public void Dev_site_environment_uses_dev_base()
     {

@@ -187,7 +187,10 @@ namespace ElneZo.SupportAssist.Core.Identity
                 if (char.IsControl(c))
                 {
                     if (c == '\r' || c == '\n' || c == '\t')
+                    {
                         sb.Append(' ');
+                        if (sb.Length >= maxLen) break;
+                    }
                     continue;
                 }
                 sb.Append(c);

@@ -64,14 +64,12 @@ public sealed class EnvironmentResolver
     }
 
     /// <summary>
-    /// Resolve manifest URI for the configured channel: PROD → stable, otherwise dev.
-    /// Explicit Update:VersionManifestPath overrides.
+    /// Resolve manifest URI for the configured channel: PROD or STABLE → stable, BETA → beta,
+    /// otherwise dev. Explicit Update:VersionManifestPath overrides.
     /// </summary>
     public Uri ResolveManifestUri()
     {
-        // Only PROD maps to "stable"; every other channel value, including BETA, resolves to the
-        // "dev" manifest.
-        var channel = GetChannel() == "PROD" ? "stable" : "dev";
+        var channel = GetChannel() switch { "PROD" or "STABLE" => "stable", "BETA" => "beta", _ => "dev" };
         return ResolveManifestUri(channel);
     }
 
