@@ -174,7 +174,7 @@ public partial class App : Application
             // link.
             _ = _protocolHandler.TryHandleStartupArgsAsync(startupArgs, new Progress<ProtocolProgress>(_ => { }), () => Task.CompletedTask);
         }
-        catch (Exception exLogo)
+        catch (Exception ex)
         {
             try
             {
@@ -183,13 +183,13 @@ public partial class App : Application
                 Directory.CreateDirectory(dir);
                 // The file is overwritten rather than appended, so only the last startup crash is
                 // kept.
-                File.WriteAllText(Path.Combine(dir, "crash.log"), exLogo.ToString());
+                File.WriteAllText(Path.Combine(dir, "crash.log"), ex.ToString());
             }
             catch { }
 
             try
             {
-                MessageBox.Show(exLogo.ToString(), "ElneZo SupportAssist - Crash", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(ex.ToString(), "ElneZo SupportAssist - Crash", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             catch { }
             Shutdown();

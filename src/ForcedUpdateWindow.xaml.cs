@@ -57,7 +57,7 @@ public partial class ForcedUpdateWindow : Window, INotifyPropertyChanged
                 {
                     // Rollback is offered only when rollback data exists. If the user declines or
                     // the rollback fails, the button is re-enabled.
-                    if (_updateService.GetRollbackData().Item1 != null)
+                    if (_updateService.GetRollbackData().Version != null)
                     {
                         if (MessageBox.Show(this, msg + "\n\nA previous version is available for rollback. Try rollback?", "SupportAssist Update",
                                 MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)

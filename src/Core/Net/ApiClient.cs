@@ -85,7 +85,7 @@ namespace ElneZo.SupportAssist.Core.Net
                 ReturnUrl = returnUrl ?? ""
             };
 
-            var path = _configPathOrDefault("SupportAssist:HandshakePath", "/api/supportassist/handshake");
+            var path = ConfigPathOrDefault("SupportAssist:HandshakePath", "/api/supportassist/handshake");
             var resp = await PostAsync<HandshakeRequest, HandshakeResponse>(path, req, ct).ConfigureAwait(false);
             // A null result covers network failure, a blocked URL, an empty body and unparseable
             // JSON; callers always get a non-null response with Ok false.
@@ -99,7 +99,7 @@ namespace ElneZo.SupportAssist.Core.Net
         {
             // Only the first 8 characters of the UUID reach the log, via UuidPreview.
             _logger.Info("identify_device start uuid_preview=" + UuidPreview(req.Uuid));
-            var path = _configPathOrDefault("SupportAssist:IdentifyPath", "/api/supportassist/identify");
+            var path = ConfigPathOrDefault("SupportAssist:IdentifyPath", "/api/supportassist/identify");
             var resp = await PostAsync<DetectIdentifyRequest, IdentifyResponse>(path, req, ct).ConfigureAwait(false);
             // Same null-to-failure mapping as HandshakeAsync, with the reason carried in Message
             // rather than Error.
@@ -134,7 +134,7 @@ namespace ElneZo.SupportAssist.Core.Net
 
             // The legacy identify and the device identify share one configured path, so changing
             // IdentifyPath moves both.
-            var path = _configPathOrDefault("SupportAssist:IdentifyPath", "/api/supportassist/identify");
+            var path = ConfigPathOrDefault("SupportAssist:IdentifyPath", "/api/supportassist/identify");
             // No cancellation token is passed, so this call can only end by completing or by the
             // HttpClient timeout.
             var resp = await PostAsync<IdentifyRequest, IdentifyResponse>(path, req).ConfigureAwait(false);
@@ -159,7 +159,7 @@ namespace ElneZo.SupportAssist.Core.Net
                 AppVersion = VersionUtil.GetAppVersion(),
                 Channel = channel
             };
-            var path = _configPathOrDefault("SupportAssist:IdentifyPath", "/api/supportassist/identify");
+            var path = ConfigPathOrDefault("SupportAssist:IdentifyPath", "/api/supportassist/identify");
             var resp = await PostAsync<IdentifyByServiceTagRequest, IdentifyResponse>(path, req).ConfigureAwait(false);
             return resp ?? new IdentifyResponse { Ok = false, Message = "invalid_response" };
         }
@@ -268,7 +268,7 @@ namespace ElneZo.SupportAssist.Core.Net
             }
         }
 
-        private string _configPathOrDefault(string key, string fallback)
+        private string ConfigPathOrDefault(string key, string fallback)
         {
             var p = (_config[key] ?? "").Trim();
             // A blank or missing key falls back to the built-in path; whatever value is used has
