@@ -11,7 +11,7 @@ using ElneZo.SupportAssist.Core.Util;
 namespace ElneZo.SupportAssist.Core.Bridge;
 
 /// <summary>
-/// Minimal localhost HTTP bridge for website detect (loopback only, MVP).
+/// Minimal localhost HTTP bridge for website detect (loopback only).
 /// </summary>
 public sealed class BridgeServer
 {

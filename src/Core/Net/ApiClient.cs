@@ -72,7 +72,7 @@ namespace ElneZo.SupportAssist.Core.Net
         }
 
         /// <summary>
-        /// Option A step 1: POST /api/supportassist/handshake.
+        /// POST /api/supportassist/handshake.
         /// </summary>
         public async Task<HandshakeResponse> HandshakeAsync(Guid installationId, string returnUrl, CancellationToken ct = default)
         {
@@ -93,7 +93,7 @@ namespace ElneZo.SupportAssist.Core.Net
         }
 
         /// <summary>
-        /// Option A step 2: POST /api/supportassist/identify — correlate device identifiers with panel product.
+        /// POST /api/supportassist/identify — correlate device identifiers with panel product.
         /// </summary>
         public async Task<IdentifyResponse> IdentifyDeviceAsync(DetectIdentifyRequest req, CancellationToken ct = default)
         {
@@ -143,9 +143,9 @@ namespace ElneZo.SupportAssist.Core.Net
 
         /// <summary>
         /// Legacy identify using a service tag payload (retained for compatibility).
-        /// Use IdentifyDeviceAsync or HandshakeAsync + IdentifyAsync (Option A) instead.
+        /// Use IdentifyDeviceAsync or HandshakeAsync + IdentifyAsync instead.
         /// </summary>
-        [Obsolete("Use HandshakeAsync + IdentifyDeviceAsync (Option A) instead.")]
+        [Obsolete("Use HandshakeAsync + IdentifyDeviceAsync instead.")]
         public async Task<IdentifyResponse> IdentifyByServiceTagAsync(Identity.ServiceTagPayload payload, string channel)
         {
             _logger.Info("identify_by_service_tag start channel=" + channel + " app_version=" + VersionUtil.GetAppVersion());

@@ -36,7 +36,7 @@ namespace ElneZo.SupportAssist.Core.Net
     }
 
     /// <summary>
-    /// Body of POST /api/supportassist/identify for the system UUID flow (Option A).
+    /// Body of POST /api/supportassist/identify for the system UUID flow.
     /// </summary>
     public sealed class DetectIdentifyRequest
     {

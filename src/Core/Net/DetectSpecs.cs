@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace ElneZo.SupportAssist.Core.Net
 {
     /// <summary>
-    /// Specifications returned by the panel identify endpoint (Option A).
+    /// Specifications returned by the panel identify endpoint.
     /// </summary>
     public sealed class DetectSpecs
     {
@@ -25,7 +25,7 @@ namespace ElneZo.SupportAssist.Core.Net
     }
 
     /// <summary>
-    /// Actions returned by the panel identify endpoint (Option A).
+    /// Actions returned by the panel identify endpoint.
     /// </summary>
     public sealed class IdentifyActions
     {

@@ -4,7 +4,7 @@ using System.Text;
 namespace ElneZo.SupportAssist.Core.Update;
 
 /// <summary>
-/// V2-3: deterministic staged rollout. Silent installs prefer machines in the rollout cohort for a
+/// Deterministic staged rollout. Silent installs prefer machines in the rollout cohort for a
 /// manifest-defined percentage.
 /// </summary>
 public sealed class RolloutDecider

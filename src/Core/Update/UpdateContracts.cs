@@ -37,7 +37,7 @@ public sealed class AssetsWrapper
     public MsiAssets? Msi { get; set; }
 }
 
-/// <summary>Rollout gate (V2-3). Omitted means full rollout.</summary>
+/// <summary>Rollout gate. Omitted means full rollout.</summary>
 public sealed class RolloutConfig
 {
     [JsonPropertyName("percentage")]
