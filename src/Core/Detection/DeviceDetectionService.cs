@@ -93,8 +93,7 @@ public sealed class DeviceDetectionService
 
         // Token is non-null here because HandshakeAsync returns success only when the response
         // token is not blank.
-        var identify = await IdentifyDeviceAsync(uuid, handshake.Token!, installationId.ToString(), ct).ConfigureAwait(false);
-        return identify;
+        return await IdentifyDeviceAsync(uuid, handshake.Token!, installationId.ToString(), ct).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -87,7 +87,6 @@ public sealed class MachineIdentityProvider
                             && !string.IsNullOrWhiteSpace(n.GetPhysicalAddress().ToString()))
                 .OrderBy(n => NicTypeSortOrder(n.NetworkInterfaceType))
                 .ThenBy(n => n.Name)
-                .ToList()
                 .FirstOrDefault();
             if (nic != null)
             {

@@ -16,7 +16,6 @@ public static class VersionUtil
             // "1.2.3+abc123" becomes "1.2.3". Text without '+' is returned unchanged.
             return plus < 0 ? v : v[..plus];
         }
-        var v2 = asm.GetName().Version;
-        return v2?.ToString() ?? "0.0.0";
+        return asm.GetName().Version?.ToString() ?? "0.0.0";
     }
 }
